@@ -15,6 +15,7 @@ public class UpdateServer : IDisposable {
   const string Channel = "/update/native/";
   readonly string version, files, snapshots;
   readonly HttpListener http = new HttpListener();
+  readonly string zip = Path.GetTempFileName();   // архив снимков карты, пересобирается при каждой публикации
   Dictionary<string, string> blobs;   // имя блоба → файл на диске
   byte[] manifest;
 
@@ -43,7 +44,7 @@ public class UpdateServer : IDisposable {
     }
     var m = new Dictionary<string, object> { { "version", version }, { "files", list } };
     if (snapshots != null) {
-      string zip = Path.GetTempFileName(); File.Delete(zip);
+      File.Delete(zip);
       ZipFile.CreateFromDirectory(snapshots, zip);
       string sha = Sha(zip); found[sha] = zip;
       m["cache"] = new Dictionary<string, object> { { "key", sha }, { "sha256", sha }, { "blob", sha }, { "size", new FileInfo(zip).Length } };
