@@ -27,7 +27,7 @@ internal static class Setup {
   public const string Brand = "SEVEN FRONTS";
   public const string Tagline = "Война на семи фронтах";
   public const string Lead = "ПВО, тыл и наземные операции — за Израиль или за ось. Реальные траектории, реальные даты, реальные операции 2022–2026.";
-  const string Server = "http://203.0.113.10";
+  const string Server = "https://203.0.113.10";
   const string Channel = "/update/native/";
   public static string Version = "3.1.0";
 
