@@ -6,7 +6,6 @@ using System.Text;
 using System.Linq;
 using System.Collections.Generic;
 using System.Reflection;
-using System.Runtime.CompilerServices;
 using System.ComponentModel;
 using System.Windows.Forms;
 using System.Security.Cryptography;
@@ -16,8 +15,6 @@ using System.Diagnostics;
 using System.IO.Compression;
 using System.Web.Script.Serialization;
 using Microsoft.Win32;
-using Microsoft.CSharp.RuntimeBinder;
-using Binder = Microsoft.CSharp.RuntimeBinder.Binder;
 
 internal static class Setup {
   public const string Name = "Seven Fronts";
