@@ -160,7 +160,7 @@ internal static class Setup {
       shown = tick.ElapsedMilliseconds;
       int d = done; double frac = 0.5 * Interlocked.Read(ref doneBytes) / Math.Max(1L, totalBytes) + 0.5 * d / Math.Max(1, list.Count);
       step(from + (int)(span * frac));
-      string short_ = cur; log(short_.Contains("soundtrack") ? "музыка · " + Path.GetFileName(short_) : short_.Contains("cache") ? "снимки карты · " + d + " из " + list.Count : short_);
+      string name = cur; log(name.Contains("soundtrack") ? "музыка · " + Path.GetFileName(name) : name.Contains("cache") ? "снимки карты · " + d + " из " + list.Count : name);
     };
     Wait(t, paint); shown = -1000; paint();   // финальная отрисовка прогресса
   }
